@@ -110,7 +110,7 @@ namespace PridaRen
         {
             var plain = new StringBuilder();
             foreach (char c in name) plain.Append(c < ' ' || c > '~' || c == '"' || c == '\\' ? '_' : c);
-            return "attachment; filename=\"" + plain + "\"; filename*=UTF-8''" + Uri.EscapeDataString(name).Replace("'", "%27");
+            return "attachment; filename=\"" + plain + "\"; filename*=UTF-8''" + Uri.EscapeDataString(name);
         }
 
         /// <summary>Windows が作れる名前にする。道のりは捨てて、最後の名前だけ残す</summary>
