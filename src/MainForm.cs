@@ -228,9 +228,9 @@ namespace PridaRen
         /// <summary>送るものに足す</summary>
         private void AddOut(string[] paths)
         {
-            // The list starts with a single hint string; it is cleared only while that hint is the
-            // sole item, so later drops append to real entries.
-            if (outs.Items.Count == 1 && outs.Items[0] is string) outs.Items.Clear();
+            // The list starts with a single hint string; it is cleared only while nothing is shared
+            // yet, so later drops append to real entries.
+            if (outs.Items.Count == 1 && sv.Out.Count == 0) outs.Items.Clear();
             // Dropped folders and vanished paths are skipped; only existing files are shared and
             // listed.
             foreach (var p in paths.Where(File.Exists))

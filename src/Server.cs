@@ -48,7 +48,7 @@ namespace PridaRen
                     Port = ((IPEndPoint)lis.LocalEndpoint).Port;
                     break;
                 }
-                catch (SocketException) { lis = null; }
+                catch (SocketException) { lis?.Server.Close(); lis = null; }
             }
             if (lis == null) throw new InvalidOperationException("待ち受けを始められませんでした");
 
@@ -167,9 +167,9 @@ namespace PridaRen
             {
                 Directory.CreateDirectory(SaveDir);
                 string want; q.TryGetValue("n", out want);
-                // The uniqueness test checks the final name, not the ".part" name, so an existing
-                // received file is never overwritten.
-                string safe = Logic.Unique(Logic.SafeName(want), n => File.Exists(Path.Combine(SaveDir, n)));
+                // The uniqueness test checks the final name, so an existing received file is never
+                // overwritten, and its ".part" name, so an upload still arriving is not shared.
+                string safe = Logic.Unique(Logic.SafeName(want), n => File.Exists(Path.Combine(SaveDir, n)) || File.Exists(Path.Combine(SaveDir, n + ".part")));
                 var dest = Path.Combine(SaveDir, safe);
                 // Data goes to a ".part" file and is renamed only after all length bytes have
                 // arrived. A file under the final name is therefore always complete.

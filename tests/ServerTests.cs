@@ -5,7 +5,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace PridaRen
@@ -83,6 +85,20 @@ namespace PridaRen
             var r = Ask("GET", "/dl?" + K + "&id=" + id);
             Assert.Equal(2048, r.body.Length);
             Assert.Contains("filename*=UTF-8''%E3%83%A1%E3%83%A2.txt", r.head);
+
+            // A second drop adds to the list and does not take the first entry for the hint.
+            using (var w = new Window())
+            {
+                w.Drop(path);
+                w.Drop(path);
+                Assert.Equal(2, ((ListBox)typeof(MainForm).GetField("outs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(w)).Items.Count);
+            }
+        }
+
+        private class Window : MainForm
+        {
+            public Window() : base(true) { }
+            public void Drop(string path) => OnDragDrop(new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { path }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
         }
 
         [Fact]
