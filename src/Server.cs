@@ -60,8 +60,8 @@ namespace PridaRen
         // 送ったファイルを「配る」列に並べる。スマホが引き取りに来る。
         public int Share(string path)
         {
-            var i = new FileInfo(path);
-            var s = new Shared { Id = nextId++, Path = path, Name = i.Name, Size = i.Length };
+            var info = new FileInfo(path);
+            var s = new Shared { Id = nextId++, Path = path, Name = info.Name, Size = info.Length };
             lock (Out) Out.Add(s);
             return s.Id;
         }
